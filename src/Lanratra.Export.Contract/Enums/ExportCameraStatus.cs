@@ -1,0 +1,8 @@
+namespace Lanratra.Export.Contract.Enums
+{
+    public enum ExportCameraStatus
+    {
+        Ok,
+        Error
+    }
+}

@@ -1,0 +1,8 @@
+namespace Lanratra.Export.Contract.Enums
+{
+    public enum ExportFrameType
+    {
+        Video,
+        Audio
+    }
+}

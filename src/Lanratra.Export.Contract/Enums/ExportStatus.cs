@@ -1,0 +1,10 @@
+namespace Lanratra.Export.Contract.Enums
+{
+    public enum ExportStatus
+    {
+        Running,
+        Finished,
+        Error,
+        Cancelled
+    }
+}

@@ -1,0 +1,9 @@
+namespace Lanratra.Export.Contract.Interfaces
+{
+    public interface IExportCamera
+    {
+        string CameraName { get; }
+
+        int CameraId { get; }
+    }
+}
