@@ -535,7 +535,7 @@ namespace Lanratra.Export.Avi
 
             if (frame.LastFrame)
             {
-                while (_timeStampCurrent != frame.TimeStamp)
+                while (_timeStampCurrent != frame.TimeStamp && _cancellationTokenSource?.IsCancellationRequested == false)
                 {
                     Thread.Sleep(100);
                 }

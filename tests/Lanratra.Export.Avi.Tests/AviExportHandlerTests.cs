@@ -133,6 +133,7 @@ namespace Lanratra.Export.Avi.Tests
         [InlineData("no video data", "No video data available for given time range")]
         [InlineData("unreadable frame file", "CameraGridObject_ErrorEvent! Error: Error")]
         [InlineData("renderer error", "Error Coding Video!")]
+        [InlineData("renderer error at the last frame", "Error Coding Video!")]
         [InlineData("timeout", "Timeout while processing frames -> Cancel export")]
         public async Task Export_EndsWithError(string fault, string message)
         {
@@ -149,7 +150,7 @@ namespace Lanratra.Export.Avi.Tests
             }
 
             var silentCamera = fault == "timeout" ? new SilentCamera() : null;
-            await RunAsync(settings, fault == "renderer error" ? new FailingRenderer() : null, silentCamera,
+            await RunAsync(settings, fault.StartsWith("renderer error") ? new FailingRenderer(fault.EndsWith("last frame")) : null, silentCamera,
                 h => h.RequestTimeout = TimeSpan.FromMilliseconds(fault == "timeout" ? 200 : 20000));
 
             Assert.Equal(ExportStatus.Error, _statuses.Last().Status);
@@ -232,15 +233,39 @@ namespace Lanratra.Export.Avi.Tests
             public Padding GetPaddingForFrame(IExportSequence sequence, int width, int height, DateTime time) => _padding;
         }
 
-        // A renderer that fails as it is created.
-        private class FailingRenderer : IExportRenderFacadeFactory
+        // A renderer that fails as it is created, or that fails on the last frame instead of reporting its time.
+        private class FailingRenderer : IExportRenderFacadeFactory, IExportRenderFacade
         {
+            private readonly bool _atLastFrame;
+
+            public FailingRenderer(bool atLastFrame) => _atLastFrame = atLastFrame;
+
             public event EventHandler<RenderFacadeStatus> StatusChanged;
+
+            public Action<long> FrameTimeChanged { private get; set; }
 
             public IExportRenderFacade Create(IExportSettings settings)
             {
-                StatusChanged?.Invoke(this, RenderFacadeStatus.Error);
-                return new RenderFacade();
+                if (!_atLastFrame) StatusChanged?.Invoke(this, RenderFacadeStatus.Error);
+                return this;
+            }
+
+            public void OnNewMediaFrame(IExportMediaFrame frame)
+            {
+                if (frame.LastFrame) StatusChanged?.Invoke(this, RenderFacadeStatus.Error);
+                else FrameTimeChanged?.Invoke(frame.TimeStamp);
+            }
+
+            public void SoftStop()
+            {
+            }
+
+            public void Stop()
+            {
+            }
+
+            public void Dispose()
+            {
             }
         }
 
