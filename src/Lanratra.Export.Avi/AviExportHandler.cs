@@ -489,8 +489,8 @@ namespace Lanratra.Export.Avi
                     _framesForEncodingReceived++;
                 }
 
-                var isSingleFrame = exportCameraSettings.StartTime != exportCameraSettings.StopTime;
-                _timeStampCurrentPosition = isSingleFrame ? frame.TimeStamp : frame.TimeStamp + exportCameraSettings.Duration;
+                var isTimeRangeSequence = exportCameraSettings.StartTime != exportCameraSettings.StopTime;
+                _timeStampCurrentPosition = isTimeRangeSequence ? frame.TimeStamp : frame.TimeStamp + exportCameraSettings.Duration;
 
                 frame.SequenceId = exportCameraSettings.SequenceId;
                 Log.Debug($"Received frame {_framesForEncodingReceived} of type {frame.FrameType} for encoding...(-->{frame.TimeStamp}, CameraId:{exportCameraSettings.Camera.CameraId})");
