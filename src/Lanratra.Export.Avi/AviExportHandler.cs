@@ -595,15 +595,15 @@ namespace Lanratra.Export.Avi
                 var heightAspectRatio = (double)largestHeight / exportCameraSettings.VideoDefinition.SampleHeight;
                 if (heightAspectRatio > widthAspectRatio)
                 {
-                    var newWidthWithAspectRatio = (int)(exportCameraSettings.VideoDefinition.SampleWidth / aspectRatio);
-                    var diff = (newWidthWithAspectRatio - exportCameraSettings.VideoDefinition.SampleHeight);
+                    var newHeightWithAspectRatio = (int)(exportCameraSettings.VideoDefinition.SampleWidth / aspectRatio);
+                    var diff = (newHeightWithAspectRatio - exportCameraSettings.VideoDefinition.SampleHeight);
                     videoDefinition.Padding.Top = diff / 2;
                     videoDefinition.Padding.Bottom = diff / 2;
                 }
                 else if (widthAspectRatio > heightAspectRatio)
                 {
-                    var newHeightWithAspectRatio = (int)(exportCameraSettings.VideoDefinition.SampleHeight * aspectRatio);
-                    var diff = (newHeightWithAspectRatio - exportCameraSettings.VideoDefinition.SampleWidth);
+                    var newWidthWithAspectRatio = (int)(exportCameraSettings.VideoDefinition.SampleHeight * aspectRatio);
+                    var diff = (newWidthWithAspectRatio - exportCameraSettings.VideoDefinition.SampleWidth);
                     videoDefinition.Padding.Left = diff / 2;
                     videoDefinition.Padding.Right = diff / 2;
                 }
