@@ -205,7 +205,7 @@ namespace Lanratra.Export.Avi
                     {
                         var frame = cameraGridObject.RequestArchiveFrame(ExportGotoMode.CloseBefore, exportSequence.StartTime);
 
-                        var temptimestamp = frame.TimeStamp;
+                        var lastFrameTimeStamp = frame.TimeStamp;
                         ReceiveFramesForEncodingCallback(exportSequence, WriteAviFrame, frame);
 
                         var isLastSequenceAndSingleFrameSequence = exportSequence.Equals(_settings.ExportSequences.Last()) && exportSequence.StartTime == exportSequence.StopTime;
@@ -213,11 +213,11 @@ namespace Lanratra.Export.Avi
                         {
                             var frameClone = cameraGridObject.RequestArchiveFrame(ExportGotoMode.CloseBefore, exportSequence.StartTime);
                             frameClone.TimeStamp = exportSequence.StartTime + exportSequence.Duration;
-                            temptimestamp = frameClone.TimeStamp;
+                            lastFrameTimeStamp = frameClone.TimeStamp;
                             ReceiveFramesForEncodingCallback(exportSequence, WriteAviFrame, frameClone);
                         }
 
-                        ReceiveFramesForEncodingCallback(exportSequence, WriteAviFrame, cameraGridObject.CreatePseudoFrame(temptimestamp + 1));
+                        ReceiveFramesForEncodingCallback(exportSequence, WriteAviFrame, cameraGridObject.CreatePseudoFrame(lastFrameTimeStamp + 1));
                         await WaitForAnalyzerAsync().ConfigureAwait(false);
                     }
                     else
