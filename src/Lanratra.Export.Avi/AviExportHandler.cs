@@ -184,7 +184,7 @@ namespace Lanratra.Export.Avi
             var frame = cameraGridObject.RequestArchiveFrame(ExportGotoMode.CloseBefore, exportSequence.StartTime);
             ReceiveFrameForAnalyzerCallback(exportSequence, frame);
             ReceiveFrameForAnalyzerCallback(exportSequence, cameraGridObject.CreatePseudoFrame(frame.TimeStamp + 1));
-            await WaitForAnalyzerAsync().ConfigureAwait(false);
+            await WaitForResponseOnFrameRequestAsync().ConfigureAwait(false);
         }
 
         private async Task<bool> EncodeFramesAsync()
@@ -218,7 +218,7 @@ namespace Lanratra.Export.Avi
                         }
 
                         ReceiveFramesForEncodingCallback(exportSequence, WriteAviFrame, cameraGridObject.CreatePseudoFrame(lastFrameTimeStamp + 1));
-                        await WaitForAnalyzerAsync().ConfigureAwait(false);
+                        await WaitForResponseOnFrameRequestAsync().ConfigureAwait(false);
                     }
                     else
                     {
@@ -376,10 +376,10 @@ namespace Lanratra.Export.Avi
 
             cameraGridObject.RequestUndecodedCameraArchiveFrames(callback, -1, startTime, stopTime, includePartialFrames, includeAudio);
 
-            await WaitForAnalyzerAsync().ConfigureAwait(false);
+            await WaitForResponseOnFrameRequestAsync().ConfigureAwait(false);
         }
 
-        private async Task WaitForAnalyzerAsync()
+        private async Task WaitForResponseOnFrameRequestAsync()
         {
             await _waitForResponseOnFrameRequest.WaitOneAsync(_cancellationTokenSource.Token).ConfigureAwait(false);
         }
