@@ -647,7 +647,7 @@ namespace Lanratra.Export.Avi
         {
             summary.TotalPosition = _totalExportedDuration + _timeStampCurrentPosition - _timeStampCurrentStart;
             summary.TotalDuration = _settings.ExportSequences.Sum(es => es.Duration);
-            summary.Runtime = new TimeSpan(_stopwatch.Elapsed.Ticks);
+            summary.Runtime = _stopwatch.Elapsed;
 
             StatusChanged?.Invoke(summary);
 
@@ -658,7 +658,7 @@ namespace Lanratra.Export.Avi
             }
             else if (summary.Status == ExportStatus.Cancelled)
             {
-                Log.Info($"AviExport Status update! Canceled!");
+                Log.Info("AviExport Status update! Canceled!");
                 _cancellationTokenSource?.Cancel();
             }
             else if (summary.Status == ExportStatus.Finished)
